@@ -1,0 +1,15 @@
+using System.Drawing.Drawing2D;
+using System.Drawing.Printing;
+
+namespace DorreVel.Kasa {
+    // How one bill was handled, so the dashboard can tell "waiting" apart from
+    // "was printed but did not come out".
+    internal enum PrintOutcome {
+        Printed,
+        Unavailable,
+        /// <summary>
+        /// Printing was attempted and did not come out.
+        /// </summary>
+        Failed
+    }
+}
