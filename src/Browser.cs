@@ -79,8 +79,10 @@ namespace DorreVel.Kasa {
     }
 
     /// <summary>
-    /// Converts 96-DPI pixels to device pixels, e.g. 560 at 144 DPI gives 840.
+    /// Converts 96-DPI pixels to device pixels, e.g. 560 at 144 DPI gives 840. The screen's DPI is
+    /// read, which for this DPI-unaware program equals the control's DeviceDpi on Windows and,
+    /// unlike DeviceDpi, exists under Mono too.
     /// </summary>
-    public static int Scale(Control control,int value) { return (int)Math.Round(value*control.DeviceDpi/96.0); }
+    public static int Scale(Control control,int value) { using(var screen=Graphics.FromHwnd(IntPtr.Zero)) return (int)Math.Round(value*screen.DpiX/96.0); }
   }
 }

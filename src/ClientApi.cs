@@ -42,7 +42,7 @@ namespace DorreVel.Kasa {
     /// </summary>
     static readonly HttpClient Http=CreateClient();
 
-    public static async Task<ApiResult> Pair(string server,string act,string ticket,string claim) {
+    public static async Task<ApiResult> Pair(string server,string act,string ticket,string claim=null) {
       var payload=new Dictionary<string,object> {{"act",act},{"client","windows"},{"agent","GarsaTo/"+AppInfo.Version}};
       if(ticket!=null) payload["k"]=ticket;
       if(claim!=null) payload["claim"]=claim;
@@ -52,7 +52,7 @@ namespace DorreVel.Kasa {
       return result;
     }
 
-    public static Task<ApiResult> Verify(string server,string token,string password) {
+    public static Task<ApiResult> Verify(string server,string token,string password=null) {
       var form=new List<KeyValuePair<string,string>> { new KeyValuePair<string,string>("token",token),new KeyValuePair<string,string>("client","windows"),new KeyValuePair<string,string>("version",AppInfo.Version) };
       if(password!=null) form.Add(new KeyValuePair<string,string>("password",password));
       return Send(new HttpRequestMessage(HttpMethod.Post,server+"api/client.php?action=verify") { Content=new FormUrlEncodedContent(form) });

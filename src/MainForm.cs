@@ -1030,7 +1030,7 @@ namespace DorreVel.Kasa
                     ["host"] = conn.Host,
                     ["screen"] = AppInfo.ScreenName(conn.Screen),
                 },
-                ["website"] = "https://www.vendor.example",
+                ["website"] = AppInfo.Website,
             };
             if (view == "settings")
             {
@@ -1558,8 +1558,7 @@ namespace DorreVel.Kasa
             updateBusy = true;
             try
             {
-                var release = await UpdateClient.FetchAsync(settings, "https://vendor.example/download/windows/",
-                    "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEEFUlkEbkPzuvf1RQA1GFAy8v6uiAsMnBeJxUgeAr3bOjVFTl+meSUq4ejl9ZwMBir1Ubva3t4PzD4sADtJrq9A==");
+                var release = await UpdateClient.FetchAsync(settings, AppInfo.UpdateBase, AppInfo.UpdatePublicKey);
                 // When there is no release, the settings are still saved, because FetchAsync
                 // receives the settings object and may have changed it.
                 if (release == null)
@@ -1598,7 +1597,7 @@ namespace DorreVel.Kasa
                 ["message"] = "DorreVel " + availableUpdate.Version + " sürümüne güncelleniyor…",
                 ["restaurant"] = (saved ?? pending)?.Restaurant,
             });
-            string file = await UpdateClient.DownloadAsync(availableUpdate, "https://vendor.example/download/windows/");
+            string file = await UpdateClient.DownloadAsync(availableUpdate, AppInfo.UpdateBase);
             return file != null && InstallUpdate(file, availableUpdate.Version);
         }
 
@@ -1611,7 +1610,7 @@ namespace DorreVel.Kasa
             // A downloaded setup is reused only if it still matches the release. Otherwise it is
             // downloaded again.
             if (readySetup == null || !UpdateClient.VerifyFile(readySetup, availableUpdate))
-                readySetup = await UpdateClient.DownloadAsync(availableUpdate, "https://vendor.example/download/windows/");
+                readySetup = await UpdateClient.DownloadAsync(availableUpdate, AppInfo.UpdateBase);
             if (readySetup != null) safeTimer.Start();
         }
 
@@ -1663,7 +1662,7 @@ namespace DorreVel.Kasa
         {
             if (availableUpdate == null || updateKind == UpdateKind.None) return false;
             string file = readySetup != null && UpdateClient.VerifyFile(readySetup, availableUpdate) ? readySetup
-                        : await UpdateClient.DownloadAsync(availableUpdate, "https://vendor.example/download/windows/");
+                        : await UpdateClient.DownloadAsync(availableUpdate, AppInfo.UpdateBase);
             return file != null && InstallUpdate(file, availableUpdate.Version);
         }
 
@@ -1904,7 +1903,7 @@ namespace DorreVel.Kasa
         {
             base.OnHandleCreated(e);
             IntPtr menu = Native.GetSystemMenu(Handle, false);
-            Native.AppendMenu(menu, Native.MF_SEPARATOR, 0, null);
+            Native.AppendMenu(menu, Native.MF_SEPARATOR, IntPtr.Zero, null);
             Native.AppendMenu(menu, Native.MF_STRING, (IntPtr)CmdSettings, "Cihaz Ayarları…\tCtrl+,");
             Native.AppendMenu(menu, Native.MF_STRING, (IntPtr)CmdFullscreen, "Tam Ekran\tF11");
             Native.AppendMenu(menu, Native.MF_STRING, (IntPtr)CmdAbout, "Hakkında…\tF1");

@@ -12,7 +12,9 @@ static class Native
 
     public const int WM_SYSCOMMAND = 0x112, MF_STRING = 0x0, MF_SEPARATOR = 0x800;
 
-    public const int WM_HOTKEY = 0x312, MOD_CONTROL = 0x2, MOD_NOREPEAT = 0x4000;
+    public const int WM_HOTKEY = 0x312, MOD_NONE = 0x0, MOD_CONTROL = 0x2, MOD_NOREPEAT = 0x4000;
+
+    public const int VK_F1 = 0x70, VK_F11 = 0x7A, VK_OEM_COMMA = 0xBC;
 
     /// <summary>
     /// MOD_NOREPEAT keeps a held key from firing the hotkey over and over.
@@ -35,7 +37,7 @@ static class Native
     public static extern IntPtr GetSystemMenu(IntPtr hWnd, bool revert);
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    public static extern bool AppendMenu(IntPtr menu, int flags, int id, string text);
+    public static extern bool AppendMenu(IntPtr menu, int flags, IntPtr id, string text);
 
     [DllImport("user32.dll")]
     public static extern bool SetForegroundWindow(IntPtr hWnd);

@@ -36,7 +36,7 @@ namespace DorreVel.Kasa {
         // The manifest and its detached signature. Returns null when the server
         // is unreachable, the signature does not verify, or the manifest cannot
         // be read.
-        public static async Task<UpdateRelease> FetchAsync(AppSettings settings, string baseUrl = "https://updates.example/download/windows/", string publicKey = "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEEFUlkEbkPzuvf1RQA1GFAy8v6uiAsMnBeJxUgeAr3bOjVFTl+meSUq4ejl9ZwMBir1Ubva3t4PzD4sADtJrq9A==") {
+        public static async Task<UpdateRelease> FetchAsync(AppSettings settings, string baseUrl = AppInfo.UpdateBase, string publicKey = AppInfo.UpdatePublicKey) {
             try {
                 // A conditional request is only sent when both cached files exist, so a 304 can
                 // always be answered from disk.
@@ -136,7 +136,7 @@ namespace DorreVel.Kasa {
         // Downloads the exact installer named by the manifest, verifies its size
         // and SHA-256, and only then hands back the path. A file that fails is
         // deleted again.
-        public static async Task<string> DownloadAsync(UpdateRelease release, string baseUrl = "https://updates.example/download/windows/") {
+        public static async Task<string> DownloadAsync(UpdateRelease release, string baseUrl = AppInfo.UpdateBase) {
             if (release == null) return null;
             // The local name comes from the version, while the request uses release.File; the two
             // can differ.
