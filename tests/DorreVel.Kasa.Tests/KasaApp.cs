@@ -62,6 +62,8 @@ namespace DorreVel.Kasa.Tests
 
         protected virtual void OnLine(string line) { }
 
+        protected virtual string Diagnostics => "";
+
         /// <summary>The next line that contains the text; fails the test after the timeout.</summary>
         public string Until(string text, int seconds = 30)
         {
@@ -70,7 +72,7 @@ namespace DorreVel.Kasa.Tests
                 if (line.Contains(text)) return line;
             string seen;
             lock (Output) seen = Output.ToString();
-            Assert.Fail("Not seen in " + seconds + " s: " + text + "\n" + seen);
+            Assert.Fail("Not seen in " + seconds + " s: " + text + "\n" + seen + Diagnostics);
             return null;
         }
 
@@ -98,6 +100,8 @@ namespace DorreVel.Kasa.Tests
             info.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(Home, ".config");
             Start(info);
         }
+
+        protected override string Diagnostics => "\nkasa.log:\n" + Log;
 
         protected override void OnLine(string line)
         {
