@@ -68,6 +68,9 @@ class Restaurant:
 
 class Handler(http.server.BaseHTTPRequestHandler):
     server_version = 'DorreVelStandIn/1.0'
+    # HTTP/1.1 answers the "Expect: 100-continue" that Mono's client sends with every POST, and
+    # keeps connections open; every response carries its Content-Length.
+    protocol_version = 'HTTP/1.1'
 
     def log_message(self, fmt, *args):
         sys.stdout.write('%s %s\n' % (self.address_string(), fmt % args))

@@ -98,6 +98,9 @@ namespace DorreVel.Kasa.Tests
             info.EnvironmentVariables["HOME"] = Home;
             info.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(Home, ".local", "share");
             info.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(Home, ".config");
+            // The program's update checks go to a closed port of this machine, not out of it.
+            info.EnvironmentVariables["http_proxy"] = info.EnvironmentVariables["https_proxy"] = "http://127.0.0.1:" + Repo.FreePort();
+            info.EnvironmentVariables["no_proxy"] = "127.0.0.1,localhost";
             Start(info);
         }
 

@@ -7,7 +7,8 @@ using Xunit;
 
 namespace DorreVel.Kasa.Tests
 {
-    /// <summary>Jobs 6 and 7 on the CUPS printer "PDF" (README), one at a time.</summary>
+    /// <summary>Jobs 6 and 7 on the CUPS printer "PDF" (README), one at a time. The workers poll
+    /// from the thread pool (Task.Run): xunit's few test threads may all be waiting on programs.</summary>
     public class PrintingTests
     {
         private static int CompletedPrints()
@@ -17,10 +18,14 @@ namespace DorreVel.Kasa.Tests
                 return lpstat.StandardOutput.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Length;
         }
 
+        private static readonly System.Text.StringBuilder Logged = new System.Text.StringBuilder();
+
+        static PrintingTests() => Log.Sink = line => { lock (Logged) Logged.AppendLine(line); };
+
         private static async Task Eventually(Func<bool> condition, string what, int seconds = 30)
         {
             for (var end = DateTime.UtcNow.AddSeconds(seconds); !condition(); await Task.Delay(200))
-                if (DateTime.UtcNow > end) Assert.Fail("Not reached in " + seconds + " s: " + what);
+                if (DateTime.UtcNow > end) lock (Logged) Assert.Fail("Not reached in " + seconds + " s: " + what + "\n" + Logged);
         }
 
         private static PrintWorker Worker(StandInServer server, string token, string printer, out AppSettings settings)
@@ -41,7 +46,7 @@ namespace DorreVel.Kasa.Tests
             {
                 int before = CompletedPrints();
                 long id = server.Order(StandInServer.Cashier);
-                worker.SetActive(true);
+                await Task.Run(() => worker.SetActive(true));
                 await Eventually(() => server.JobStatus(id) == "printed", "print_done");
                 Assert.Equal(new[] { id }, settings.PrintedJobs);
                 Assert.Equal((true, "PDF"), ((bool)Screen(server, StandInServer.Cashier)["ready"], (string)Screen(server, StandInServer.Cashier)["printer"]));
@@ -51,7 +56,7 @@ namespace DorreVel.Kasa.Tests
                 long again = server.Order(StandInServer.Cashier);
                 settings.PrintedJobs.Add(again);
                 await Eventually(() => !worker.Busy, "first poll ended");
-                worker.Refresh();
+                await Task.Run(worker.Refresh);
                 await Eventually(() => server.JobStatus(again) == "printed", "print_done again");
                 await Task.Delay(2000);
                 Assert.Equal(before + 1, CompletedPrints());
@@ -69,9 +74,9 @@ namespace DorreVel.Kasa.Tests
                 long boxJob = server.Order(StandInServer.Bar), cashierJob = server.Order(StandInServer.Cashier);
                 var changes = new List<string>();
                 missing.Changed += change => { lock (changes) changes.Add(change); };
-                box.SetActive(true);
+                await Task.Run(() => box.SetActive(true));
                 await Eventually(() => box.Method == "box" && !box.Busy, "Print Box polled");
-                missing.SetActive(true);
+                await Task.Run(() => missing.SetActive(true));
                 await Eventually(() => Screen(server, StandInServer.Cashier)["ready"] is bool, "missing printer polled");
                 Assert.Contains("missing", changes);
                 Assert.False((bool)Screen(server, StandInServer.Cashier)["ready"]);
