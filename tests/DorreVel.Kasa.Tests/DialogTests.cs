@@ -9,29 +9,21 @@ namespace DorreVel.Kasa.Tests
     /// <summary>Jobs 8 to 11 through the running program.</summary>
     public class DialogTests
     {
-        private static void OpenDialog(KasaApp app, string cmd)
-        {
-            app.Send("{\"cmd\":\"" + cmd + "\"}");
-            app.Until("completed 200 https://app.dorrevel.local/index.html?mode=dialog");
-        }
-
         [Fact]
         public void SettingsDialogChangesOptionsAndKeepsAnAbsentPrinterOut()
         {
             using (var app = new KasaApp())
             {
                 app.View("connect");
-                OpenDialog(app, "openSettings");
-                while (Json.Obj(app.View("settings"), "printer")["list"] == null) { }
+                app.OpenSettings();
                 app.Send("{\"cmd\":\"setOption\",\"key\":\"startFullscreen\",\"value\":true}");
                 Assert.Equal(true, app.View("settings")["startFullscreen"]);
                 Assert.True(AppSettings.FromJson(File.ReadAllText(Path.Combine(app.DataDir, "settings.json"))).StartFullscreen);
 
                 app.Send("{\"cmd\":\"printerSave\",\"name\":\"PDF\"}");
-                while (Json.Obj(app.View("settings"), "printer")["message"] == null) { }
+                app.PrinterReply();
                 app.Send("{\"cmd\":\"printerSave\",\"name\":\"Yok\"}");
-                var printer = Json.Obj(app.View("settings"), "printer");
-                while (printer["message"] == null) printer = Json.Obj(app.View("settings"), "printer");
+                var printer = app.PrinterReply();
                 Assert.Equal(("PDF", false), (printer["selected"], printer["ok"]));
                 Assert.StartsWith("“Yok” bu bilgisayarda bulunamadı.", (string)printer["message"]);
             }
@@ -43,7 +35,7 @@ namespace DorreVel.Kasa.Tests
             using (var app = new KasaApp())
             {
                 app.View("connect");
-                OpenDialog(app, "openAbout");
+                app.OpenDialog("openAbout");
                 var state = Json.ParseObject(app.Until("post {\"view\":\"about\"").Substring(5));
                 var data = Json.Obj(state, "data");
                 Assert.Equal(("1.0.10", AppInfo.Website), (state["version"], data["website"]));

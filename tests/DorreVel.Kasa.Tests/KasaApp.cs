@@ -123,6 +123,33 @@ namespace DorreVel.Kasa.Tests
             return Json.Obj(state, "data");
         }
 
+        /// <summary>Opens a tool dialog from the page and waits until its page has loaded.</summary>
+        public void OpenDialog(string cmd)
+        {
+            Send("{\"cmd\":\"" + cmd + "\"}");
+            Until("completed 200 https://app.dorrevel.local/index.html?mode=dialog");
+        }
+
+        /// <summary>Opens the settings dialog and waits until it shows the printer list, as a user
+        /// does before a printer command.</summary>
+        public void OpenSettings()
+        {
+            OpenDialog("openSettings");
+            while (Printer()["list"] == null) { }
+        }
+
+        /// <summary>The printer part of the next settings state.</summary>
+        public Dictionary<string, object> Printer() => Json.Obj(View("settings"), "printer");
+
+        /// <summary>The printer part of the next settings state that answers a printer command.</summary>
+        public Dictionary<string, object> PrinterReply()
+        {
+            Dictionary<string, object> printer;
+            do printer = Printer();
+            while (printer["message"] == null);
+            return printer;
+        }
+
         /// <summary>Verifies a screen link and opens the screen.</summary>
         public void Connect(StandInServer server, string token)
         {

@@ -91,14 +91,9 @@ namespace DorreVel.Kasa.Tests
             using (var app = new KasaApp())
             {
                 app.View("connect");
-                app.Send("{\"cmd\":\"openSettings\"}");
-                app.Until("completed 200 https://app.dorrevel.local/index.html?mode=dialog");
-                // The test is asked for once the dialog shows the printer list, as a user does.
-                while (Json.Obj(app.View("settings"), "printer")["list"] == null) { }
+                app.OpenSettings();
                 app.Send("{\"cmd\":\"printerTest\",\"name\":\"PDF\"}");
-                Dictionary<string, object> printer;
-                do printer = Json.Obj(app.View("settings"), "printer");
-                while (printer["message"] == null);
+                var printer = app.PrinterReply();
                 Assert.Equal(("Test fişi “PDF” yazıcısına gönderildi.", true), (printer["message"], printer["ok"]));
             }
         }
