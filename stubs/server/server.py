@@ -198,8 +198,9 @@ class Handler(http.server.BaseHTTPRequestHandler):
             used = {p['code'] for p in db.pairings}
             pairing['code'] = random.choice([c for c in ('%02d' % n for n in range(10, 100)) if c not in used])
             pairing['claim'], pairing['status'] = secrets.token_hex(16), 'pending'
+            pairing['profile'] = '%s · %s' % (SCREEN_NAMES.get(pairing['role'], pairing['role']), pairing['name'])
             return self.send(200, {'ok': True, 'role': pairing['role'], 'claim': pairing['claim'], 'code': pairing['code'],
-                                   'profile': '%s · %s' % (SCREEN_NAMES.get(pairing['role'], pairing['role']), pairing['name'])})
+                                   'profile': pairing['profile']})
         if form.get('act') == 'state':
             pairing = next((p for p in db.pairings if p.get('claim') and p['claim'] == form.get('claim')), None)
             if not pairing:
@@ -208,7 +209,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
                 return self.send(200, {'ok': True, 'status': 'connected', 'token': pairing['token']})
             if pairing['status'] == 'rejected':
                 return self.send(200, {'ok': True, 'status': 'rejected', 'message': 'Bağlantı isteği reddedildi.'})
-            return self.send(200, {'ok': True, 'status': 'pending', 'code': pairing['code']})
+            return self.send(200, {'ok': True, 'status': 'pending', 'code': pairing['code'], 'profile': pairing['profile']})
         self.send(400, {'ok': False, 'error': 'Bilinmeyen işlem.'})
 
     def admin(self, db, what, form):

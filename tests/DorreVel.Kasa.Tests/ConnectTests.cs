@@ -104,6 +104,28 @@ namespace DorreVel.Kasa.Tests
         }
 
         [Fact]
+        public void ADeniedPageIsVerifiedAgainAndRelaunched()
+        {
+            using (var app = new KasaApp())
+            {
+                int port;
+                using (var server = new StandInServer())
+                {
+                    port = server.Port;
+                    app.View("connect");
+                    app.Connect(server, StandInServer.Cashier);
+                }
+                // A restarted server has forgotten the session, so the page itself gets a 401.
+                using (var server = new StandInServer(port))
+                {
+                    app.Send("go " + server.Base + "screens/kasa.php");
+                    app.Until("completed 401 " + server.Base + "screens/kasa.php");
+                    app.Until("completed 200 " + server.Base + "screens/kasa.php");
+                }
+            }
+        }
+
+        [Fact]
         public void PasswordScreenOpensOnlyWithTheRightPassword()
         {
             using (var server = new StandInServer())

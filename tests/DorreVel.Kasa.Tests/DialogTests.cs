@@ -64,6 +64,24 @@ namespace DorreVel.Kasa.Tests
             }
         }
 
+        [Fact]
+        public void ServerPopUpsOpenInAChildWindowAndOthersStayOut()
+        {
+            using (var server = new StandInServer())
+            using (var app = new KasaApp())
+            {
+                app.View("connect");
+                app.Connect(server, StandInServer.Cashier);
+                // Another origin on this machine, so nothing leaves it.
+                string outside = "http://localhost:" + server.Port + "/yardim";
+                app.Send("open " + outside);
+                app.Send("open " + server.Base + "screens/kasa.php");
+                // Only the child window's page, which the shared session cookie lets in.
+                app.Until("completed 200 " + server.Base + "screens/kasa.php");
+                lock (app.Output) Assert.DoesNotContain(outside, app.Output.ToString());
+            }
+        }
+
         private static bool CornerIsWindow()
         {
             using (var shot = new Bitmap(4, 4))
@@ -74,7 +92,7 @@ namespace DorreVel.Kasa.Tests
             }
         }
 
-        private static void Eventually(Func<bool> condition)
+        internal static void Eventually(Func<bool> condition)
         {
             for (int i = 0; i < 50 && !condition(); i++) Thread.Sleep(100);
             Assert.True(condition());

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace DorreVel.Kasa.Tests
@@ -75,6 +76,29 @@ namespace DorreVel.Kasa.Tests
             Assert.False(limit.TryTake(t.AddMinutes(9.99)));
             Assert.True(limit.TryTake(t.AddMinutes(10)));
             Assert.Equal(3, limit.Count(t.AddMinutes(10)));
+        }
+
+        [Fact]
+        public void RendererFailuresReloadTheScreenUntilTheLimitStopsThem()
+        {
+            using (var server = new StandInServer())
+            using (var app = new KasaApp())
+            {
+                string page = server.Base + "screens/kasa.php";
+                app.View("connect");
+                app.Connect(server, StandInServer.Cashier);
+                for (int i = 0; i < RestartLimit.Max; i++)
+                {
+                    app.Send("crash render");
+                    app.Until("completed 200 " + page);
+                }
+                app.Send("crash render");
+                DialogTests.Eventually(() => app.Log.Contains("otomatik yeniden başlatma durduruldu"));
+                // A reload would be under way before the page's next call is answered.
+                app.Send("{\"cmd\":\"app-call\",\"id\":1,\"name\":\"printers.list\"}");
+                app.Until("post {\"bridge\":\"dorrevel\",\"id\":1");
+                lock (app.Output) Assert.Equal(1 + RestartLimit.Max, Regex.Matches(app.Output.ToString(), "navigate " + Regex.Escape(page)).Count);
+            }
         }
 
         [Fact]
