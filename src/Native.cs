@@ -61,7 +61,7 @@ static class Native
         {
             cbSize = (uint)Marshal.SizeOf<FLASHWINFO>(),
             hwnd = hwnd,
-            dwFlags = 0x0000000E, // FLASHW_CAPTION | FLASHW_TRAY | FLASHW_TIMERNOFG
+            dwFlags = 0x0000000F, // FLASHW_CAPTION | FLASHW_TRAY | FLASHW_TIMERNOFG
             uCount = 5,
         };
         FlashWindowEx(ref info);
