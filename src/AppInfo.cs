@@ -16,7 +16,7 @@ namespace DorreVel.Kasa {
     /// Sent as a request header on every API call, so it changes whenever Version changes, e.g.
     /// "windows/1.0.10".
     /// </summary>
-    public static string ClientHeader { get { return "windows/" + Version; } }
+    public static string ClientHeader { get { return Platform + "/" + Version; } }
 
     // Masaüstü uygulamasının web arayüzü yerel bir adresten yüklenir; gerçek dosyalar gömülü kaynaklardan çıkarılır.
     public const string UiHost = "app.dorrevel.local";

@@ -43,7 +43,7 @@ namespace DorreVel.Kasa {
     static readonly HttpClient Http=CreateClient();
 
     public static async Task<ApiResult> Pair(string server,string act,string ticket,string claim=null) {
-      var payload=new Dictionary<string,object> {{"act",act},{"client","windows"},{"agent","GarsaTo/"+AppInfo.Version}};
+      var payload=new Dictionary<string,object> {{"act",act},{"client",AppInfo.Platform},{"agent","GarsaTo/"+AppInfo.Version}};
       if(ticket!=null) payload["k"]=ticket;
       if(claim!=null) payload["claim"]=claim;
       var result=await Send(new HttpRequestMessage(HttpMethod.Post,server+"api/device-pair.php") { Content=new StringContent(Json.Stringify(payload),Encoding.UTF8,"application/json") }).ConfigureAwait(true);
@@ -53,13 +53,13 @@ namespace DorreVel.Kasa {
     }
 
     public static Task<ApiResult> Verify(string server,string token,string password=null) {
-      var form=new List<KeyValuePair<string,string>> { new KeyValuePair<string,string>("token",token),new KeyValuePair<string,string>("client","windows"),new KeyValuePair<string,string>("version",AppInfo.Version) };
+      var form=new List<KeyValuePair<string,string>> { new KeyValuePair<string,string>("token",token),new KeyValuePair<string,string>("client",AppInfo.Platform),new KeyValuePair<string,string>("version",AppInfo.Version) };
       if(password!=null) form.Add(new KeyValuePair<string,string>("password",password));
       return Send(new HttpRequestMessage(HttpMethod.Post,server+"api/client.php?action=verify") { Content=new FormUrlEncodedContent(form) });
     }
 
     static List<KeyValuePair<string,string>> DeviceForm(string token) {
-      return new List<KeyValuePair<string,string>> { new KeyValuePair<string,string>("token",token),new KeyValuePair<string,string>("client","windows"),new KeyValuePair<string,string>("version",AppInfo.Version) };
+      return new List<KeyValuePair<string,string>> { new KeyValuePair<string,string>("token",token),new KeyValuePair<string,string>("client",AppInfo.Platform),new KeyValuePair<string,string>("version",AppInfo.Version) };
     }
     /// <summary>
     /// The printer value is sent as an empty string when it is null.

@@ -43,7 +43,7 @@ namespace DorreVel.Kasa
             "if(!d||typeof d!=='object')return;" +
             "if(d.bridge==='dorrevel'&&wait[d.id]){var w=wait[d.id];delete wait[d.id];clearTimeout(w.t);w.ok(d.result===undefined?null:d.result);}" +
             "else if(d.bridge==='dorrevel-event'){document.dispatchEvent(new CustomEvent('dorrevel:app-event',{detail:d.detail||{}}));}});" +
-            "Object.defineProperty(window,'DorreVelApp',{value:Object.freeze({platform:'windows',version:'1.0.10'," +
+            "Object.defineProperty(window,'DorreVelApp',{value:Object.freeze({platform:'" + AppInfo.Platform + "',version:'" + AppInfo.Version + "'," +
             "call:function(name,args){return new Promise(function(ok,fail){var id=++seq;wait[id]={ok:ok,t:setTimeout(function(){delete wait[id];fail(new Error('timeout'));},10000)};" +
             "chrome.webview.postMessage({cmd:'app-call',id:id,name:String(name),args:args||{}});});}})});" +
             "document.addEventListener('dorrevel:operation-event',function(e){try{chrome.webview.postMessage({cmd:'operation-event',detail:e.detail||{}});}catch(_){}});" +
@@ -874,7 +874,7 @@ namespace DorreVel.Kasa
             {
                 ["view"] = view,
                 ["data"] = data ?? new Dictionary<string, object>(),
-                ["version"] = "1.0.10",
+                ["version"] = AppInfo.Version,
             };
             // A state is posted only when the local page is loaded and has said it is ready.
             // Otherwise the page is loaded again, and its next "ready" resends currentState.
@@ -885,7 +885,7 @@ namespace DorreVel.Kasa
             else
             {
                 localReady = false;
-                Core.Navigate("https://app.dorrevel.local/index.html");
+                Core.Navigate(AppInfo.UiOrigin + "/index.html");
             }
         }
 
@@ -1056,7 +1056,7 @@ namespace DorreVel.Kasa
             {
                 ["view"] = view,
                 ["data"] = data,
-                ["version"] = "1.0.10",
+                ["version"] = AppInfo.Version,
             };
         }
 
@@ -1210,8 +1210,8 @@ namespace DorreVel.Kasa
             });
             // Token ve parola adrese yazılmaz; form gövdesiyle gönderilir.
             string body = "token=" + Uri.EscapeDataString(pending.Token)
-                + "&client=windows"
-                + "&version=" + Uri.EscapeDataString("1.0.10")
+                + "&client=" + AppInfo.Platform
+                + "&version=" + Uri.EscapeDataString(AppInfo.Version)
                 + (password != null ? "&password=" + Uri.EscapeDataString(password) : "");
             Stream content = new MemoryStream(Encoding.UTF8.GetBytes(body));
             var req = Browser.Env.CreateWebResourceRequest(launchUrl, "POST", content,
@@ -1437,7 +1437,7 @@ namespace DorreVel.Kasa
             // the support screen replaces restart attempts.
             if (!RestartLimit.Default().TryTake(DateTime.UtcNow))
             {
-                Log.Write("WebView2 " + RestartLimit.Window.TotalMinutes + " dakikada 3 kez çöktü; otomatik yeniden başlatma durduruldu.");
+                Log.Write("WebView2 " + RestartLimit.Window.TotalMinutes + " dakikada " + RestartLimit.Max + " kez çöktü; otomatik yeniden başlatma durduruldu.");
                 ShowSupportScreen();
                 return;
             }
@@ -1567,7 +1567,7 @@ namespace DorreVel.Kasa
                     return;
                 }
                 availableUpdate = release;
-                updateKind = UpdatePolicy.Evaluate(release, "1.0.10", ServerVersion);
+                updateKind = UpdatePolicy.Evaluate(release, AppInfo.Version, ServerVersion);
                 if (updateKind == UpdateKind.Normal)
                     UpdatePolicy.Schedule(settings, release.Version, DateTime.UtcNow, random);
                 settings.Save();
@@ -1674,7 +1674,7 @@ namespace DorreVel.Kasa
             settings.UpdateTried = version;
             settings.UpdateTriedAt = DateTime.UtcNow;
             settings.Save();
-            Log.Write("Güncelleme kuruluyor: 1.0.10 → " + version);
+            Log.Write("Güncelleme kuruluyor: " + AppInfo.Version + " → " + version);
             // closeConfirmed and the hidden tray icon let the installer close the app without a
             // prompt. Both are restored if the installer does not start.
             closeConfirmed = true;

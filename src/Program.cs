@@ -51,7 +51,7 @@ namespace DorreVel.Kasa
             Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
             Application.ThreadException += (s, e) => Log.Write("Beklenmeyen hata: " + e.Exception);
             AppDomain.CurrentDomain.UnhandledException += (s, e) => Log.Write("Kritik hata: " + e.ExceptionObject);
-            Log.Write($"Başlatıldı 1.0.10{(Array.IndexOf(args, "--autostart") >= 0 ? " (Windows açılışı)" : "")}");
+            Log.Write($"Başlatıldı {AppInfo.Version}{(Array.IndexOf(args, "--autostart") >= 0 ? " (Windows açılışı)" : "")}");
             // This is started before the form so deletion retries run in the background during
             // startup.
             DeleteReplacedExe();

@@ -41,7 +41,7 @@ namespace DorreVel.Kasa {
                 // A conditional request is only sent when both cached files exist, so a 304 can
                 // always be answered from disk.
                 bool cached = System.IO.File.Exists(CachedRelease) && System.IO.File.Exists(CachedSignature);
-                using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, baseUrl + "release.json")) {
+                using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, baseUrl + AppInfo.ReleaseFile)) {
                     request.Headers.TryAddWithoutValidation("Cache-Control", "no-cache");
                     if (cached && !string.IsNullOrEmpty(settings.UpdateEtag))
                         request.Headers.TryAddWithoutValidation("If-None-Match", settings.UpdateEtag);
@@ -107,7 +107,7 @@ namespace DorreVel.Kasa {
         }
 
         private static async Task<string> FetchSignatureAsync(string baseUrl) {
-            using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, baseUrl + "release.json.sig")) {
+            using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, baseUrl + AppInfo.SignatureFile)) {
                 request.Headers.TryAddWithoutValidation("Cache-Control", "no-cache");
                 using (HttpResponseMessage response = await Http.SendAsync(request).ConfigureAwait(true)) {
                     if (!response.IsSuccessStatusCode) return null;

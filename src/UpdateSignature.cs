@@ -107,7 +107,7 @@ namespace DorreVel.Kasa
                     @"^[A-Za-z0-9._-]{1,120}\.exe$")
                 || r.Sha256 == null || !System.Text.RegularExpressions.Regex.IsMatch(r.Sha256,
                     "^[0-9a-fA-F]{64}$")
-                || r.Size <= 0 || r.Size > 200L * 1024 * 1024) return null;
+                || r.Size <= 0 || r.Size > UpdateClient.MaxSetupSize) return null;
             return r;
         }
     }
