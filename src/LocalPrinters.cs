@@ -11,10 +11,10 @@ static class LocalPrinters
     /// <summary>Offline printers stay in the list, marked as offline with the reported problem.</summary>
     public static List<Dictionary<string, object>> List()
     {
-        string? fallback = null;
+        string? defaultPrinter = null;
         // Reading the default printer can throw when the spooler is unavailable; the list is still
         // returned, just with no default marked.
-        try { fallback = new PrinterSettings().PrinterName; }
+        try { defaultPrinter = new PrinterSettings().PrinterName; }
         catch (Exception ex) { Log.Write("Varsayılan yazıcı okunamadı: " + ex.GetType().Name); }
         return PrinterSettings.InstalledPrinters.Cast<string>().Select(n =>
         {
@@ -24,7 +24,7 @@ static class LocalPrinters
             return new Dictionary<string, object?>
             {
                 ["name"] = n,
-                ["isDefault"] = string.Equals(n, fallback, StringComparison.OrdinalIgnoreCase),
+                ["isDefault"] = string.Equals(n, defaultPrinter, StringComparison.OrdinalIgnoreCase),
                 ["offline"] = problem is not null,
                 ["problem"] = problem,
             };

@@ -1258,15 +1258,15 @@ namespace DorreVel.Kasa
         {
             // The last screen type used on this computer is compared first, then the saved
             // connection.
-            string recordedForBrowser = settings.LastScreen ?? saved?.Screen;
-            if (recordedForBrowser == null || recordedForBrowser == type) return true;
+            string lastScreen = settings.LastScreen ?? saved?.Screen;
+            if (lastScreen == null || lastScreen == type) return true;
             // modals holds off automatic update installs while the confirmation is open. Button2
             // makes "No" the default.
             modals++;
             try
             {
                 return MessageBox.Show(this,
-                    "Bu bilgisayar " + AppInfo.ScreenName(recordedForBrowser) + " yerine " + AppInfo.ScreenName(type)
+                    "Bu bilgisayar " + AppInfo.ScreenName(lastScreen) + " yerine " + AppInfo.ScreenName(type)
                     + " ekranı olarak açılacak. Emin misiniz?",
                     AppInfo.Title(type),
                     MessageBoxButtons.YesNo, MessageBoxIcon.Question,

@@ -173,8 +173,8 @@ sealed class PrintWorker : IDisposable
                 // when drawing.
                 int width = job.TryGetValue("paper_width", out object? w) && w != null ? Convert.ToInt32(w) : 80;
                 object[] lines = job.TryGetValue("lines", out object? lv) && lv is object[] l ? l : Array.Empty<object>();
-                (PrintOutcome outcome, string? detail) outcome;
-                try { outcome = await Task.Run(() => ReceiptPrinter.Print(name!, id, width, lines)); }
+                (PrintOutcome outcome, string? detail) printed;
+                try { printed = await Task.Run(() => ReceiptPrinter.Print(name!, id, width, lines)); }
                 catch (PrinterMissingException)
                 {
                     // The printer went away between the availability test and the print: the job
@@ -192,10 +192,10 @@ sealed class PrintWorker : IDisposable
                     Changed?.Invoke("failed");
                     continue;
                 }
-                PrintOutcome termination = outcome.outcome;
-                string? detail = outcome.detail;
+                PrintOutcome outcome = printed.outcome;
+                string? detail = printed.detail;
 
-                if (termination == PrintOutcome.Unavailable)
+                if (outcome == PrintOutcome.Unavailable)
                 {
                     // The printer could not take the job now: it is tried again on a later tick,
                     // and reported failed once the deferrals run out.
@@ -205,11 +205,11 @@ sealed class PrintWorker : IDisposable
                     // Returning here stops the rest of this batch too. Later jobs are kept behind
                     // the deferred one until the next tick.
                     if (++tries < MaxDeferrals) { deferred[id] = tries; return; }
-                    termination = PrintOutcome.Failed;
+                    outcome = PrintOutcome.Failed;
                     detail = "yazıcı " + tries + " denemede kullanılamadı: " + detail;
                 }
 
-                if (termination == PrintOutcome.Failed)
+                if (outcome == PrintOutcome.Failed)
                 {
                     deferred.Remove(id);
                     Log.Write("Basılmadı #" + id + " → " + name + " (" + detail + "); iş başarısız bildirildi.");

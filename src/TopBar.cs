@@ -17,7 +17,7 @@ namespace DorreVel.Kasa
         public static readonly Color Idle = System.Drawing.Color.FromArgb(130, 140, 150);
         static readonly Color Back = System.Drawing.Color.FromArgb(12, 27, 41);
         static readonly Color Line = System.Drawing.Color.FromArgb(70, 217, 181, 122);
-        static readonly Color Text1 = System.Drawing.Color.FromArgb(245, 242, 234);
+        static readonly Color TextColor = System.Drawing.Color.FromArgb(245, 242, 234);
         static readonly Color Gold = System.Drawing.Color.FromArgb(217, 181, 122);
         static readonly Color GoldHover = System.Drawing.Color.FromArgb(240, 212, 160);
 
@@ -137,7 +137,7 @@ namespace DorreVel.Kasa
                 {
                     right -= w;
                     TextRenderer.DrawText(g, screenText, font,
-                        new Rectangle(right, 0, w, Height), Text1, flags);
+                        new Rectangle(right, 0, w, Height), TextColor, flags);
                     right -= gap * 2;
                 }
             }
@@ -160,7 +160,7 @@ namespace DorreVel.Kasa
                 var avail = Math.Max(0, right - gap - x - buttonsWidth);
                 var w = Math.Min(TextRenderer.MeasureText(g, printerText, font, Size.Empty, flags).Width, avail);
                 TextRenderer.DrawText(g, printerText, font, new Rectangle(x, 0, w, Height),
-                    Text1, flags | TextFormatFlags.EndEllipsis);
+                    TextColor, flags | TextFormatFlags.EndEllipsis);
                 x += w + gap;
                 foreach (var def in new[] { pTest, pCfg })
                 {
@@ -204,18 +204,18 @@ namespace DorreVel.Kasa
             Cursor = hit != null ? Cursors.Hand : Cursors.Default;
             var id = hit?.Id;
             if (id != hover) { hover = id; Invalidate(); }
-            var about = id == "test" ? "Test fişi yazdır"
+            var tipText = id == "test" ? "Test fişi yazdır"
                 : id == "printer" ? "Bu bilgisayarın yazıcı ayarı"
                 : id == "fullscreen" ? "Tam ekran (F11)"
                 : id == "settings" ? "Cihaz Ayarları (Ctrl+,)"
                 : id == "about" ? "Hakkında (F1)" : null;
             // The tooltip is shown or hidden only when its text changes, so moving within one item
             // does not restart its 2.5 s timer.
-            if (about != tipFor)
+            if (tipText != tipFor)
             {
-                tipFor = about;
-                if (about == null) tip.Hide(this);
-                else tip.Show(about, this, e.X, Height + Browser.Scale(this, 4), 2500);
+                tipFor = tipText;
+                if (tipText == null) tip.Hide(this);
+                else tip.Show(tipText, this, e.X, Height + Browser.Scale(this, 4), 2500);
             }
         }
 
