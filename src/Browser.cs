@@ -32,7 +32,7 @@ namespace DorreVel.Kasa {
       AppInfo.EnsureDataDir();
       string loaderDir=Embedded.LoaderDir(arch);
       // If no bundled loader is found, the default loader lookup is left in place.
-      if(loaderDir!=null) Microsoft.Web.WebView2.Core.CoreWebView2Environment.SetLoaderDllFolderPath(loaderDir);
+      if(loaderDir!=null) CoreWebView2Environment.SetLoaderDllFolderPath(loaderDir);
       var options=new CoreWebView2EnvironmentOptions(Arguments,null,null,false,null) {Language="tr-TR"};
       // Env must be set before any window calls EnsureCoreWebView2Async with it.
       Env=await CoreWebView2Environment.CreateAsync(null,Path.Combine(AppInfo.DataDir,"WebView2"),options);

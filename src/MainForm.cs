@@ -4,8 +4,6 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -629,7 +627,7 @@ namespace DorreVel.Kasa
         private Dictionary<string, object> PrinterState(string message = null, bool ok = false)
         {
             string selected = settings.LocalPrinter;
-            var state = new Dictionary<string, object>
+            return new Dictionary<string, object>
             {
                 ["connected"] = (saved ?? pending) != null,
                 ["method"] = PrintMethod,
@@ -642,7 +640,6 @@ namespace DorreVel.Kasa
                 ["message"] = message,
                 ["ok"] = ok,
             };
-            return state;
         }
 
         // Yazıcı komutları tek tek işlenir; sonuç pencereye gönderilir.

@@ -1,6 +1,3 @@
-using System.Drawing.Drawing2D;
-using System.Drawing.Printing;
-
 namespace DorreVel.Kasa {
     // How one bill was handled, so the dashboard can tell "waiting" apart from
     // "was printed but did not come out".

@@ -11,15 +11,15 @@ namespace DorreVel.Kasa
     /// </summary>
     internal sealed class TopBar : Control
     {
-        public static readonly Color Ok = System.Drawing.Color.FromArgb(74, 194, 120);
-        public static readonly Color Warn = System.Drawing.Color.FromArgb(230, 170, 60);
-        public static readonly Color Bad = System.Drawing.Color.FromArgb(224, 90, 80);
-        public static readonly Color Idle = System.Drawing.Color.FromArgb(130, 140, 150);
-        static readonly Color Back = System.Drawing.Color.FromArgb(12, 27, 41);
-        static readonly Color Line = System.Drawing.Color.FromArgb(70, 217, 181, 122);
-        static readonly Color TextColor = System.Drawing.Color.FromArgb(245, 242, 234);
-        static readonly Color Gold = System.Drawing.Color.FromArgb(217, 181, 122);
-        static readonly Color GoldHover = System.Drawing.Color.FromArgb(240, 212, 160);
+        public static readonly Color Ok = Color.FromArgb(74, 194, 120);
+        public static readonly Color Warn = Color.FromArgb(230, 170, 60);
+        public static readonly Color Bad = Color.FromArgb(224, 90, 80);
+        public static readonly Color Idle = Color.FromArgb(130, 140, 150);
+        static readonly Color Back = Color.FromArgb(12, 27, 41);
+        static readonly Color Line = Color.FromArgb(70, 217, 181, 122);
+        static readonly Color TextColor = Color.FromArgb(245, 242, 234);
+        static readonly Color Gold = Color.FromArgb(217, 181, 122);
+        static readonly Color GoldHover = Color.FromArgb(240, 212, 160);
 
         sealed class Item
         {

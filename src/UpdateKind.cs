@@ -1,5 +1,3 @@
-using System.Web.Script.Serialization;
-
 namespace DorreVel.Kasa {
     /// <summary>
     /// None means no update; Forced is distinct from Normal.

@@ -101,8 +101,7 @@ namespace DorreVel.Kasa
                 } catch (Exception e) when (e is FormatException || e is InvalidCastException
                     || e is OverflowException) {}
             }
-            System.Version v;
-            if (!System.Version.TryParse(r.Version ?? "", out v)
+            if (!System.Version.TryParse(r.Version ?? "", out _)
                 || r.File == null || !System.Text.RegularExpressions.Regex.IsMatch(r.File,
                     @"^[A-Za-z0-9._-]{1,120}\.exe$")
                 || r.Sha256 == null || !System.Text.RegularExpressions.Regex.IsMatch(r.Sha256,
@@ -180,7 +179,7 @@ namespace DorreVel.Kasa
         {
             // With a password lock, normal updates never install automatically, and forced ones
             // wait for 30 idle minutes.
-            if (passwordLocked) return kind == UpdateKind.Forced ? ForcedIdleWithPassword : (TimeSpan?)null;
+            if (passwordLocked) return kind == UpdateKind.Forced ? ForcedIdleWithPassword : null;
             return IdleNeeded;
         }
         public static bool IsSafeMoment(bool printing, bool dialogOpen, TimeSpan idle, TimeSpan? required)
